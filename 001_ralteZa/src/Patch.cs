@@ -1,0 +1,117 @@
+using HarmonyLib;
+using System;
+using System.Reflection;
+
+namespace ralteZa
+{
+    [HarmonyPatch]
+    class Application_StartupPath
+    {
+        public static void patch()
+        {
+            try
+            {
+                Assembly asm = null;
+                foreach (Assembly as2 in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    if (as2.FullName.IndexOf("System.Windows.Forms") == 0)
+                    {
+                        asm = as2;
+                        break;
+                    }
+                }
+
+                if (asm == null)
+                {
+                    return;
+                }
+
+                Type t = MethodBase.GetCurrentMethod().DeclaringType;
+                MethodInfo mi = asm.GetType("System.Windows.Forms.Application").GetMethod("get_StartupPath", ZalvabexClass.allFlag | BindingFlags.NonPublic);
+                
+                RalteZa.harmony.Patch(
+                    mi,
+                    new HarmonyMethod(AccessTools.Method(t, nameof(getStartupPath))),
+                    null,
+                    null,
+                    null
+                );
+            }
+            catch (Exception)
+            {
+                //ignore.
+            }
+        }
+
+        static bool getStartupPath(ref string __result)
+        {
+            __result = MainC.gameDirPath;
+            return false;
+        }
+
+    }
+
+    [HarmonyPatch]
+    class System_Reflection_Assembly_GetEntryAssembly
+    {
+        public static void patch()
+        {
+            try
+            {
+                Type t = MethodBase.GetCurrentMethod().DeclaringType;
+                MethodInfo mi = typeof(Assembly).GetMethod("GetEntryAssembly", ZalvabexClass.allFlag | BindingFlags.NonPublic);
+
+                RalteZa.harmony.Patch(
+                    mi,
+                    new HarmonyMethod(AccessTools.Method(t, nameof(GetEntryAssembly))),
+                    null,
+                    null,
+                    null
+                );
+            }
+            catch (Exception)
+            {
+                //ignore.
+            }
+        }
+
+        static bool GetEntryAssembly(ref Assembly __result)
+        {
+            __result = MainC.gamePlayerAssembly;
+            return false;
+        }
+
+    }
+
+    [HarmonyPatch()]
+    class Yukar_Common_BinaryReader
+    {
+        public static void patch()
+        {
+            try
+            {
+                Type t = MethodBase.GetCurrentMethod().DeclaringType;
+                
+                MethodInfo mi = typeof(Yukar.Common.BinaryReaderWrapper).GetMethod("ReadString", ZalvabexClass.allFlag | BindingFlags.NonPublic);
+                RalteZa.harmony.Patch(
+                    mi,
+                    null,
+                    new HarmonyMethod(AccessTools.Method(t, nameof(ReadString))),
+                    null,
+                    null
+                );
+            }
+            catch (Exception)
+            {
+                //ignore.
+            }
+        }
+
+        static void ReadString(object __instance, ref string __result)
+        {
+            RalteZa.allString.Add(__result);
+        }
+
+    }
+
+}
