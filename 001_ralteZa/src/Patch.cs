@@ -1,6 +1,7 @@
 using HarmonyLib;
 using System;
 using System.Reflection;
+using BakinPlayerWrapper;
 
 namespace ralteZa
 {
@@ -27,9 +28,9 @@ namespace ralteZa
                 }
 
                 Type t = MethodBase.GetCurrentMethod().DeclaringType;
-                MethodInfo mi = asm.GetType("System.Windows.Forms.Application").GetMethod("get_StartupPath", ZalvabexClass.allFlag | BindingFlags.NonPublic);
+                MethodInfo mi = asm.GetType("System.Windows.Forms.Application").GetMethod("get_StartupPath", BakinClass.allFlag | BindingFlags.NonPublic);
                 
-                RalteZa.harmony.Patch(
+                BakinHook.harmony.Patch(
                     mi,
                     new HarmonyMethod(AccessTools.Method(t, nameof(getStartupPath))),
                     null,
@@ -45,7 +46,7 @@ namespace ralteZa
 
         static bool getStartupPath(ref string __result)
         {
-            __result = MainC.gameDirPath;
+            __result = BakinPlayerWrapperMain.gamePlayerDir;
             return false;
         }
 
@@ -59,9 +60,9 @@ namespace ralteZa
             try
             {
                 Type t = MethodBase.GetCurrentMethod().DeclaringType;
-                MethodInfo mi = typeof(Assembly).GetMethod("GetEntryAssembly", ZalvabexClass.allFlag | BindingFlags.NonPublic);
+                MethodInfo mi = typeof(Assembly).GetMethod("GetEntryAssembly", BakinClass.allFlag | BindingFlags.NonPublic);
 
-                RalteZa.harmony.Patch(
+                BakinHook.harmony.Patch(
                     mi,
                     new HarmonyMethod(AccessTools.Method(t, nameof(GetEntryAssembly))),
                     null,
@@ -77,7 +78,7 @@ namespace ralteZa
 
         static bool GetEntryAssembly(ref Assembly __result)
         {
-            __result = MainC.gamePlayerAssembly;
+            __result = BakinPlayerWrapperMain.gamePlayerAssembly;
             return false;
         }
 
@@ -92,8 +93,8 @@ namespace ralteZa
             {
                 Type t = MethodBase.GetCurrentMethod().DeclaringType;
                 
-                MethodInfo mi = typeof(Yukar.Common.BinaryReaderWrapper).GetMethod("ReadString", ZalvabexClass.allFlag | BindingFlags.NonPublic);
-                RalteZa.harmony.Patch(
+                MethodInfo mi = typeof(Yukar.Common.BinaryReaderWrapper).GetMethod("ReadString", BakinClass.allFlag | BindingFlags.NonPublic);
+                BakinHook.harmony.Patch(
                     mi,
                     null,
                     new HarmonyMethod(AccessTools.Method(t, nameof(ReadString))),
@@ -109,7 +110,7 @@ namespace ralteZa
 
         static void ReadString(object __instance, ref string __result)
         {
-            RalteZa.allString.Add(__result);
+            BakinHook.allString.Add(__result);
         }
 
     }

@@ -59,7 +59,7 @@ namespace BakinPlayerWrapper
             // symbols by other paths.
             MethodInfo loadWithSymbols = typeof(Assembly).GetMethod(
                 "Load",
-                BakinPlayerWrapperMain.allFlag,
+                BakinClass.allFlag,
                 null,
                 new Type[] { typeof(byte[]), typeof(byte[]) },
                 null);
@@ -91,7 +91,7 @@ namespace BakinPlayerWrapper
         /// </summary>
         private static bool AssemblyLoadWithSymbolsPrefix(byte[] rawAssembly, byte[] rawSymbolStore, ref Assembly __result)
         {
-            if (rawSymbolStore != null && rawSymbolStore.Length != 0)
+            if (rawSymbolStore == null || rawSymbolStore.Length == 0)
                 return true;
             __result = Assembly.Load(rawAssembly);
             return false;

@@ -1141,7 +1141,7 @@ namespace BakinPlayerWrapper
         /// Loads a dependency from this assembly's embedded resources. Returning null lets the
         /// runtime continue with its other resolution steps.
         /// </summary>
-        static System.Reflection.Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
+        internal static System.Reflection.Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
             try
             {
