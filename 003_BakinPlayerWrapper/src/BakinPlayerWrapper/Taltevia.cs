@@ -53,7 +53,7 @@ namespace BakinPlayerWrapper
         
         /// <summary>
         /// Only one reconnect thread may be pending at a time. The CompareExchange claims the flag,
-        /// and any later call returns at once until the thread's finally block clears it.
+        /// and any later call returns at once until the thread clears it after its delay.
         /// </summary>
         void ScheduleReconnect(string reason, int delayMs = 1000)
         {
@@ -71,17 +71,14 @@ namespace BakinPlayerWrapper
                 try
                 {
                     Thread.Sleep(delayMs);
+                    // The flag is released before connecting, so a retry that doConnect or a
+                    // Closed event schedules is not dropped.
+                    Interlocked.Exchange(ref reconnectPending, 0);
                     doConnect();
                 }
                 catch (Exception ex)
                 {
                     LogTransport("reconnect thread failed: " + ex);
-                }
-                finally
-                {
-                    // The flag is released even when doConnect throws, so a later Closed event can
-                    // schedule again.
-                    Interlocked.Exchange(ref reconnectPending, 0);
                 }
             })
             { IsBackground = true }.Start();
