@@ -63,6 +63,9 @@ namespace GamePlayer
         public GameMain main;
         public List<DrawCall> draws = new List<DrawCall>();
         public string scriptText;
+        /// <summary>The first font record: the message window makes its font from it anew for each message.</summary>
+        public byte[] messageFace;
+        public uint messageSize;
 
         public static Game Load(string path)
         {
@@ -198,7 +201,11 @@ namespace GamePlayer
                             CoreFont font = gdi ? CoreFont.newSystemFontGdi(face, size, bold) : CoreFont.newSystemFont(face, size, bold);
                             Console.WriteLine("font: " + (gdi ? "newSystemFontGdi" : "newSystemFont") + " face=" + font.faceName + " size=" + font.size);
                             if (CoreSpriteBatch.defaultFont == null)
+                            {
                                 CoreSpriteBatch.defaultFont = font;
+                                game.messageFace = face;
+                                game.messageSize = size;
+                            }
                             break;
                         case "draw": game.draws.Add(new DrawCall { path = rd.ReadEnum<DrawPath>(), x = rd.ReadInt32(), y = rd.ReadInt32(), text = rd.ReadString() }); break;
                         default: throw new InvalidDataException(path + ": unknown record " + kind);

@@ -18,6 +18,7 @@ using Yukar.Common.Rom;
 using Yukar.Engine;
 using static System.FormattableString;
 using CoreSpriteBatch = gfxcore::SharpZalvabexGfx.SpriteBatch;
+using CoreFont = gfxcore::SharpZalvabexGfx.Font;
 
 namespace GamePlayer
 {
@@ -92,6 +93,7 @@ namespace GamePlayer
         private readonly SpecialTextRenderer specialText = new SpecialTextRenderer();
         private List<string> last = new List<string>();
         private object lastFont;
+        private string lastMessage;
         private int frame;
 
         public GameForm(Game game, int maxFrames)
@@ -147,7 +149,16 @@ namespace GamePlayer
                     messages.AddRange(script.commands.Where(c => c.type == Script.CommandType.MESSAGE).SelectMany(c => c.attrList));
             }
             if (messages.Count > 0)
-                messageReader.setText(messages[(int)(main.gameTime / 2) % messages.Count]);
+            {
+                string message = messages[(int)(main.gameTime / 2) % messages.Count];
+                if (message != lastMessage)
+                {
+                    var messageFont = CoreFont.newSystemFont(game.messageFace, game.messageSize, false);
+                    Console.WriteLine("[" + frame + "] message font: face=" + messageFont.faceName + " size=" + messageFont.size);
+                    lastMessage = message;
+                }
+                messageReader.setText(message);
+            }
 
             var font = CoreSpriteBatch.defaultFont;
             foreach (var d in game.draws)
