@@ -38,7 +38,16 @@ namespace BakinPlayerWrapper
             HookLogger.Log("wrapper start: game=" + gameExe + ", forms=" + typeof(System.Windows.Forms.Application).Assembly.GetName().Name);
             Application_StartupPath.patch();
             System_Reflection_Assembly_GetEntryAssembly.patch();
-            Taltevia.Init();
+            // A failed initHook (such as a non-numeric fixFontSizeOffBakin) aborts the hooking and
+            // the companion link; the game still runs, unhooked.
+            try
+            {
+                Taltevia.Init();
+            }
+            catch (Exception ex)
+            {
+                HookLogger.Log("initHook aborted: " + ex.Message);
+            }
 
             MethodInfo entry = gamePlayerAssembly.EntryPoint;
             object[] entryArgs = entry.GetParameters().Length == 0 ? null : new object[] { args.Skip(1).ToArray() };
