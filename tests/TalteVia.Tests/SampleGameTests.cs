@@ -220,11 +220,14 @@ namespace TalteVia.Tests
             var xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --name \"^Sample Quest$\" windowfocus --sync key F5") { UseShellExecute = false });
             xdotool.WaitForExit();
             Assert.Equal("2.0", run.Command("getSpeed"));
-            double before = double.Parse(run.Command("getGameMainVal gameTime"));
-            Thread.Sleep(2000);
-            double after = double.Parse(run.Command("getGameMainVal gameTime"));
-            // Ten frames a second of 0.1 each: about 4 game seconds in 2 at double speed.
-            Assert.InRange(after - before, 3.0, 5.0);
+            // Each frame's update of 0.1 s runs at double speed: the game time printed every ten
+            // frames moves by 2.0.
+            int from = GameRun.Count(run.GameOut);
+            const string tick = @"^\[(\d+)\] gameTime=([\d.]+) ";
+            Match first = Regex.Match(GameRun.WaitFor(run.GameOut, tick, 10000, from), tick);
+            Match next = Regex.Match(GameRun.WaitFor(run.GameOut, "^\\[(?!" + first.Groups[1].Value + "\\])\\d+\\] gameTime=", 10000, from), tick);
+            double perFrame = (double.Parse(next.Groups[2].Value) - double.Parse(first.Groups[2].Value)) / (int.Parse(next.Groups[1].Value) - int.Parse(first.Groups[1].Value));
+            Assert.InRange(perFrame, 0.19, 0.21);
             Process.Start(new ProcessStartInfo("xdotool", "search --name \"^Sample Quest$\" windowfocus --sync key F7") { UseShellExecute = false }).WaitForExit();
             Assert.Equal("1.0", run.Command("getSpeed"));
         }
