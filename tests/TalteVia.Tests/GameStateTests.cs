@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using BakinPlayerWrapper;
 using TalteVia;
 using Xunit;
@@ -143,6 +144,30 @@ namespace TalteVia.Tests
             Assert.Equal("v", cache.Get("same"));
             cache.Put(null, "x");
             Assert.Equal(1, cache.Count);
+        }
+
+        [Fact]
+        public void ReadersNeverPairOneKeyWithAnothersValueWhileAWriterPuts()
+        {
+            var cache = new TranslationCache();
+            cache.Put("a", "A");
+            cache.Put("b", "B");
+            var writer = new Thread(() =>
+            {
+                for (int i = 0; i < 300000; i++)
+                {
+                    cache.Put("a", "A");
+                    cache.Put("b", "B");
+                }
+            });
+            writer.Start();
+            var wrong = new List<string>();
+            while (writer.IsAlive)
+            {
+                if (cache.Get("a") != "A") wrong.Add("a");
+                if (cache.Get("b") != "B") wrong.Add("b");
+            }
+            Assert.Empty(wrong);
         }
     }
 }

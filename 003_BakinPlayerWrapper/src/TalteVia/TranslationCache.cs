@@ -14,7 +14,8 @@ namespace TalteVia
     public class TranslationCache
     {
         /// <summary>
-        /// Fast path: the last key and value, read without the lock.
+        /// Fast path: the last key and value, read and written together under the lock, so a reader
+        /// never pairs one key with another key's value.
         /// </summary>
         private string lastInput;
         private string lastResult;
@@ -73,13 +74,13 @@ namespace TalteVia
             if (key == null)
                 return null;
 
-            //快速路径: 与上次输入比较
-            if (key == this.lastInput)
-                return this.lastResult;
-
-            //通用路径: 字典查找
             lock (lockObj)
             {
+                //快速路径: 与上次输入比较
+                if (key == this.lastInput)
+                    return this.lastResult;
+
+                //通用路径: 字典查找
                 if (cacheMap.TryGetValue(key, out string value))
                 {
                     //更新快速路径缓存
@@ -102,8 +103,11 @@ namespace TalteVia
                 return;
 
             //更新快速路径
-            lastInput = key;
-            lastResult = value;
+            lock (lockObj)
+            {
+                lastInput = key;
+                lastResult = value;
+            }
 
             var now = DateTime.Now.Ticks;
 
@@ -160,9 +164,10 @@ namespace TalteVia
             }
 
             //仅当变动超过阈值时才实际调整
+            // A map that has outgrown its capacity is cut back to it as well, so it stays bounded.
             int delta = Math.Abs(newCapacity - currentCapacity);
             int threshold = Math.Max(10, (int)(currentCapacity * 0.1));
-            if (delta > threshold)
+            if (delta > threshold || cacheMap.Count > newCapacity)
             {
                 // 创建新字典并迁移数据
                 var newDict = new Dictionary<string, string>(newCapacity);
@@ -190,10 +195,10 @@ namespace TalteVia
         public void Clear()
         {
             // Capacity is not reset and keeps its adapted value.
-            lastInput = null;
-            lastResult = null;
             lock (lockObj)
             {
+                lastInput = null;
+                lastResult = null;
                 cacheMap.Clear();
                 recentPuts.Clear();
                 putCount = 0;
