@@ -124,8 +124,14 @@ namespace TalteVia.Tests
             Assert.Equal("[\"" + Path.Combine(run.GameDir, "game.txt") + "\"]", run.Command("getFileList " + run.GameDir + " game.*"));
             Assert.Contains(Path.Combine(run.LoadersDir, "logs"), run.Command("getDirectoriesList " + run.LoadersDir + " *"));
 
-            run.Command("getFullList");
+            // A dump that can't be written leaves the game running, and a later request builds it again.
             string dump = Path.Combine(run.GameDir, "allListDump.json");
+            Directory.CreateDirectory(dump);
+            Assert.Equal("0", run.Command("getFullList"));
+            Thread.Sleep(2000);
+            Assert.Equal("0", run.Command("getFullList"));
+            Thread.Sleep(1000);
+            Directory.Delete(dump);
             var watch = Stopwatch.StartNew();
             while (run.Command("getFullList") != "1" && watch.ElapsedMilliseconds < 20000)
                 Thread.Sleep(200);

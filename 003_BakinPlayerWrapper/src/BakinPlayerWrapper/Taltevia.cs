@@ -1027,33 +1027,48 @@ namespace BakinPlayerWrapper
             }
             catch (Exception e)
             {
-                // The reply carries the exception message and stack trace so the companion can
-                // show why a command failed, including argument parse errors.
-                ret = new WsTaskRet(message.id, "Err: " + e.Message + "\n" + e.StackTrace);
+                // The reply carries the exception message and stack trace, flagged as an error, so
+                // the companion can show why a command failed, including argument parse errors.
+                ret = new WsTaskRet(message.id, "Err: " + e.Message + "\n" + e.StackTrace, true);
                 ws.SendAsync(JSON.ToJSON(ret));
             }
         }
 
         /// <summary>
-        /// Builds the full list at most once per instance. Later calls return at once while a build
-        /// is running or after allListDump is set.
+        /// Builds the full list until one build succeeds. Later calls return at once while a build
+        /// is running or after allListDump is set; a failed build clears both, so a later call tries again.
         /// </summary>
         public void getFullListPerp()
         {
-            if (allListDumpProcing)
+            lock (this)
             {
-                return;
+                if (allListDumpProcing)
+                {
+                    return;
+                }
+                if (allListDump != null)
+                {
+                    return;
+                }
+                allListDumpProcing = true;
             }
-            if (allListDump != null)
-            {
-                return;
-            }
-            allListDumpProcing = true;
 
-            // The dump is kept in memory for the getFullList reply check and is also written to
-            // allListDump.json in the game player directory.
-            allListDump = JSON.ToJSON(BakinClass.getFullList());
-            File.WriteAllText(gamePlayerDir+ @"\allListDump.json", allListDump);
+            try
+            {
+                // The dump is kept in memory for the getFullList reply check and is also written to
+                // allListDump.json in the game player directory.
+                allListDump = JSON.ToJSON(BakinClass.getFullList());
+                File.WriteAllText(gamePlayerDir+ @"\allListDump.json", allListDump);
+            }
+            catch (Exception ex)
+            {
+                allListDump = null;
+                LogTransport("getFullList failed: " + ex);
+            }
+            finally
+            {
+                allListDumpProcing = false;
+            }
         }
 
         // Send a task to the connected client and return its result
