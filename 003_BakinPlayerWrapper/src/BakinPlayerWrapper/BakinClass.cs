@@ -164,7 +164,7 @@ namespace BakinPlayerWrapper
         }
 
         /// <summary>
-        /// Returns an empty string when no game is hooked.
+        /// Returns an empty string when no game is hooked or its catalog is not loaded yet.
         /// </summary>
         public static string gameName()
         {
@@ -173,7 +173,7 @@ namespace BakinPlayerWrapper
                 return "";
             }
 
-            return gameSettings.name;
+            return gameSettings == null ? "" : gameSettings.name;
         }
 
         /// <summary>
@@ -215,9 +215,10 @@ namespace BakinPlayerWrapper
                     PropertyInfo item_prop = instance.GetType().GetProperty("Item", allFlag);
 
                     // The brackets are stripped and the rest is parsed as an int, so "[3]" gives
-                    // index 3; a non-numeric index makes int.Parse throw.
+                    // index 3; a non-numeric index makes int.Parse throw. Without an Item property
+                    // (a plain array) the instance is used as an IList, as for the last segment.
                     int index = int.Parse(p.Replace("[", "").Replace("]", ""));
-                    instance = item_prop.GetValue(instance, new object[] { index });
+                    instance = item_prop == null ? ((System.Collections.IList)instance)[index] : item_prop.GetValue(instance, new object[] { index });
                 }
                 else
                 {
@@ -273,8 +274,8 @@ namespace BakinPlayerWrapper
                     }
 
                     // The conversion follows the runtime type of the element already stored at the
-                    // index, not the declared element type of the list.
-                    var tp = lst[index].GetType();
+                    // index, or the array's element type when that slot is null.
+                    var tp = lst[index] != null ? lst[index].GetType() : (instance.GetType().GetElementType() ?? typeof(object));
                     if (value == null) { lst[index] = null; }
                     if (tp == typeof(string)) { lst[index] = value; }
                     if (tp == typeof(int)) { lst[index] = int.Parse(value); }
@@ -305,7 +306,8 @@ namespace BakinPlayerWrapper
                     return pval;
                 }
 
-                var tpe = pval.GetType();
+                // A null slot converts by the indexer's declared type.
+                var tpe = pval != null ? pval.GetType() : item_prop.PropertyType;
                 if (value == null) { item_prop.SetValue(instance, null, new object[] { index }); }
                 if (tpe == typeof(string)) { item_prop.SetValue(instance, value, new object[] { index }); }
                 if (tpe == typeof(int)) { item_prop.SetValue(instance, int.Parse(value), new object[] { index }); }
