@@ -182,10 +182,11 @@ namespace VALRINOR.WebSocketSharp.Client
                     Console.WriteLine(ex);
                 }
 
-                // Replies without a RequestId are ignored.
+                // Replies without a RequestId, or for a request other than the one waiting in the
+                // slot (a reply that came after its request timed out), are ignored.
                 if (p != null && !string.IsNullOrEmpty(p.RequestId))
                 {
-                    if (requestTask != null)
+                    if (requestTask != null && requestTask.RequestId == p.RequestId)
                     {
                         var body = requestTask.Body;
                         if (body == null)
@@ -250,8 +251,8 @@ namespace VALRINOR.WebSocketSharp.Client
             T responseResult = Activator.CreateInstance<T>();
             var req_id = Guid.NewGuid().ToString("N");
 
-            // Each call reuses the single slot. The reply read below is whatever the message
-            // handler stored there.
+            // Each call reuses the single slot. The reply read below is the one the message
+            // handler stored there for this call's request id.
             requestTask.ApiName = request.GetApiName();
             requestTask.RequestId = req_id;
             requestTask.Body = request;
@@ -265,13 +266,13 @@ namespace VALRINOR.WebSocketSharp.Client
             // Busy-waits up to 3000 ms without sleeping.
             while ((DateTime.Now - start).TotalMilliseconds < 3000)
             {
-                if (requestTask.ResponsePackage != null && requestTask.ResponsePackage.Body != null)
+                if (requestTask.ResponsePackage != null && requestTask.ResponsePackage.RequestId == req_id && requestTask.ResponsePackage.Body != null)
                 {
                     // Checked again under the lock because the handler takes the same lock to
                     // store the reply. The continue goes back to the outer wait loop.
                     lock (requestTask)
                     {
-                        if (requestTask.ResponsePackage == null || requestTask.ResponsePackage.Body == null)
+                        if (requestTask.ResponsePackage == null || requestTask.ResponsePackage.RequestId != req_id || requestTask.ResponsePackage.Body == null)
                         {
                             continue;
                         }
@@ -296,7 +297,7 @@ namespace VALRINOR.WebSocketSharp.Client
         {
             this.socket.OnMessage -= this.socket_OnMessage;
             this.requestTask = null;
-            this.reConnector.Dispose();
+            this.reConnector?.Dispose();
         }
     }
 }
