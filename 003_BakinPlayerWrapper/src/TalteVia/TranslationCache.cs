@@ -102,17 +102,14 @@ namespace TalteVia
             if (key == null || value == null)
                 return;
 
-            //更新快速路径
-            lock (lockObj)
-            {
-                lastInput = key;
-                lastResult = value;
-            }
-
             var now = DateTime.Now.Ticks;
 
             lock (lockObj)
             {
+                //更新快速路径
+                lastInput = key;
+                lastResult = value;
+
                 //更新通用缓存(字典)
                 cacheMap[key] = value;
 
