@@ -64,7 +64,7 @@ namespace BakinPlayerWrapper
 
         static void setText(ref string text)
         {
-            text = Taltevia.insatnce.trs(text, 2000);
+            text = Taltevia.instance.trs(text, 2000);
         }
     }
 
@@ -89,7 +89,7 @@ namespace BakinPlayerWrapper
 
         static void Render(ref string text)
         {
-            text = Taltevia.insatnce.trs(text, 2000);
+            text = Taltevia.instance.trs(text, 2000);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace BakinPlayerWrapper
             if (instance != __instance)
                 HookLogger.Log("HookGameMain: GameMain instance captured");
             instance = __instance;
-            Taltevia.insatnce.deQueueTask();
+            Taltevia.instance.deQueueTask();
             elapsed *= gameSpeed;
         }
     }

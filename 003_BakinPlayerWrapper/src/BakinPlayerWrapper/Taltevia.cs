@@ -41,9 +41,9 @@ namespace BakinPlayerWrapper
         private TalteVia.TranslationCache trsCache = new TalteVia.TranslationCache(10, 500, 50);
 
         /// <summary>
-        /// Single instance created by Init. The field name is used as it stands elsewhere.
+        /// Single instance created by Init.
         /// </summary>
-        public static Taltevia insatnce;
+        public static Taltevia instance;
         /// <summary>
         /// Static counter passed by ref into SendTask, so ids keep increasing across reconnects.
         /// </summary>
@@ -85,7 +85,7 @@ namespace BakinPlayerWrapper
         }
 
         public string allListDump;
-        private bool allListDumpProcing = false;
+        private bool allListDumpInProgress = false;
         Thread thread = null;
         TalteViaRpcPendingState rpcState = new TalteViaRpcPendingState();
         private int reconnectPending = 0;
@@ -474,7 +474,7 @@ namespace BakinPlayerWrapper
                 // means a dump already exists, and "0" means the companion should ask again later.
                 if (message.cmd == "getFullList")
                 {
-                    new Thread(getFullListPerp).Start();
+                    new Thread(prepareFullList).Start();
                     ret = new WsTaskRet(message.id, allListDump == null ? "0" : "1");
                 }
 
@@ -1038,11 +1038,11 @@ namespace BakinPlayerWrapper
         /// Builds the full list until one build succeeds. Later calls return at once while a build
         /// is running or after allListDump is set; a failed build clears both, so a later call tries again.
         /// </summary>
-        public void getFullListPerp()
+        public void prepareFullList()
         {
             lock (this)
             {
-                if (allListDumpProcing)
+                if (allListDumpInProgress)
                 {
                     return;
                 }
@@ -1050,7 +1050,7 @@ namespace BakinPlayerWrapper
                 {
                     return;
                 }
-                allListDumpProcing = true;
+                allListDumpInProgress = true;
             }
 
             try
@@ -1067,7 +1067,7 @@ namespace BakinPlayerWrapper
             }
             finally
             {
-                allListDumpProcing = false;
+                allListDumpInProgress = false;
             }
         }
 
@@ -1190,8 +1190,8 @@ namespace BakinPlayerWrapper
         /// </summary>
         public static void Init()
         {
-            insatnce = new Taltevia();
-            insatnce.init();
+            instance = new Taltevia();
+            instance.init();
         }
     }
 }

@@ -42,7 +42,7 @@ namespace BakinPlayerWrapper
 				{//根据调用函数名确定窗体函数
 					// Replacing the string argument before the original runs means the bytes
 					// returned are of the translated text.
-					s = Taltevia.insatnce.trs(s, 2000);
+					s = Taltevia.instance.trs(s, 2000);
 				}
 			}
 			return true;
@@ -116,7 +116,7 @@ namespace BakinPlayerWrapper
 			if (text == null || text.Length == 0)
 				return true;
 			string raw = System.Text.Encoding.UTF8.GetString(text);
-			string translated = Taltevia.insatnce.trs(raw, 2000);
+			string translated = Taltevia.instance.trs(raw, 2000);
 			text = System.Text.Encoding.UTF8.GetBytes(translated);
 			HookLogger.Log(String.Format("SpriteBatch.drawText translated textLen={0}", text.Length));
 			return true;
@@ -198,7 +198,7 @@ namespace BakinPlayerWrapper
 		static bool textPrefix(ref string text)
 		{
 			if (!String.IsNullOrEmpty(text) && text.Length > 1)
-				text = Taltevia.insatnce.trs(text, 2000);
+				text = Taltevia.instance.trs(text, 2000);
 			return true;
 		}
 	}
@@ -211,7 +211,7 @@ namespace BakinPlayerWrapper
 	{
 		static bool measureString(object __instance, ref byte[] text)
 		{
-			text = System.Text.Encoding.UTF8.GetBytes(Taltevia.insatnce.trs(System.Text.Encoding.UTF8.GetString(text), 2000));
+			text = System.Text.Encoding.UTF8.GetBytes(Taltevia.instance.trs(System.Text.Encoding.UTF8.GetString(text), 2000));
 			return true;
 		}
 
@@ -378,7 +378,7 @@ namespace BakinPlayerWrapper
 		/// </summary>
 		static bool PushMessage(object __instance, ref string str, ref int winAlign, ref System.Enum winType)
 		{
-			str = Taltevia.insatnce.trs(str, 2000);
+			str = Taltevia.instance.trs(str, 2000);
 			return true;
 		}
 		/// <summary>
@@ -386,7 +386,7 @@ namespace BakinPlayerWrapper
 		/// </summary>
 		static bool SplitStringInnerWidth(ref string text, ref int width, ref TextDrawer textDrawer)
 		{
-			text = Taltevia.insatnce.trs(text, 2000);
+			text = Taltevia.instance.trs(text, 2000);
 			return true;
 		}
 	}
