@@ -25,7 +25,7 @@ namespace BakinPlayerWrapper
 		{
 			var self = MethodInfo.GetCurrentMethod().DeclaringType;
 			var fn =
-				(typeof(System.Text.Encoding)).GetMethod("GetBytes", BakinClass.allFlag, null, new Type[] { typeof(string) }, null);
+				typeof(System.Text.Encoding).GetMethod("GetBytes", BakinClass.allFlag, null, new Type[] { typeof(string) }, null);
 			BakinHook.harmony.Patch(fn, new HarmonyMethod(AccessTools.Method(self, "GetBytes")));
 		}
 		/// <summary>
@@ -247,8 +247,8 @@ namespace BakinPlayerWrapper
 				return;
 			}
 
-			var gdiPrefix = AccessTools.Method(self, "newSystemFontPrefix");
-			var gdiGdiPrefix = AccessTools.Method(self, "newSystemFontGdiPrefix");
+			var normalPrefix = AccessTools.Method(self, "newSystemFontPrefix");
+			var gdiPrefix = AccessTools.Method(self, "newSystemFontGdiPrefix");
 			var normalMethods = SharpZalvabexCompat.FindMethods(
 				fontType,
 				"newSystemFont",
@@ -266,7 +266,7 @@ namespace BakinPlayerWrapper
 			else
 			{
 				foreach (var mi in normalMethods)
-					PatchWithLogging(mi, gdiPrefix, mi.ToString());
+					PatchWithLogging(mi, normalPrefix, mi.ToString());
 			}
 
 			var gdiMethods = SharpZalvabexCompat.FindMethods(
@@ -284,7 +284,7 @@ namespace BakinPlayerWrapper
 			}
 
 			foreach (var mi in gdiMethods)
-				PatchWithLogging(mi, gdiGdiPrefix, mi.ToString());
+				PatchWithLogging(mi, gdiPrefix, mi.ToString());
 		}
 
 		private static void PatchWithLogging(MethodInfo target, MethodInfo prefix, string label)
@@ -341,13 +341,13 @@ namespace BakinPlayerWrapper
 		public static void patch()
 		{
 			var self = MethodInfo.GetCurrentMethod().DeclaringType;
-			var asssembly = Assembly.Load("SharpZalvabexCore");
+			var assembly = Assembly.Load("SharpZalvabexCore");
 			// 尝试找到Graphics类
-			Type ObjectType = asssembly.GetType("Yukar.Engine.Graphics");
-			if (ObjectType == null)
-				ObjectType = Assembly.Load("bakinengine").GetType("Yukar.Engine.Graphics");
-			var fn1 =
-				(ObjectType).GetMethod("MeasureString", BakinClass.allFlag, null, new Type[] { typeof(int), typeof(string) }, null);
+			Type graphicsType = assembly.GetType("Yukar.Engine.Graphics");
+			if (graphicsType == null)
+				graphicsType = Assembly.Load("bakinengine").GetType("Yukar.Engine.Graphics");
+			var measureString =
+				graphicsType.GetMethod("MeasureString", BakinClass.allFlag, null, new Type[] { typeof(int), typeof(string) }, null);
 		}
 	}
 	[HarmonyPatch]
@@ -356,8 +356,8 @@ namespace BakinPlayerWrapper
 		public static void patch()
 		{
 			var self = MethodInfo.GetCurrentMethod().DeclaringType;
-			var asssembly = Assembly.Load("SharpZalvabexCore");
-			Type msgWinType = asssembly.GetType("Yukar.Engine.MessageWindow");
+			var assembly = Assembly.Load("SharpZalvabexCore");
+			Type msgWinType = assembly.GetType("Yukar.Engine.MessageWindow");
 			if (msgWinType == null)
 				msgWinType = Assembly.Load("bakinengine").GetType("Yukar.Engine.MessageWindow");
 			if (msgWinType == null) return;
@@ -368,9 +368,9 @@ namespace BakinPlayerWrapper
 
 			// SplitStringInnerWidth hook - used during text layout before DrawString
 			// This catches word-wrapping text and applies translation before measurement
-			var fn3 = msgWinType.GetMethod("SplitStringInnerWidth", BakinClass.allFlag);
-			if (fn3 != null)
-				BakinHook.harmony.Patch(fn3, new HarmonyMethod(AccessTools.Method(self, "SplitStringInnerWidth")));
+			var splitFn = msgWinType.GetMethod("SplitStringInnerWidth", BakinClass.allFlag);
+			if (splitFn != null)
+				BakinHook.harmony.Patch(splitFn, new HarmonyMethod(AccessTools.Method(self, "SplitStringInnerWidth")));
 		}
 		/// <summary>
 		/// Translates the whole message before it is queued, so layout and wrapping see the
