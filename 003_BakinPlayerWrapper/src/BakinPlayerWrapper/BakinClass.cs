@@ -256,7 +256,7 @@ namespace BakinPlayerWrapper
                         }
                     }
                 }
-            };
+            }
 
             if (path.StartsWith("[") && path.EndsWith("]"))
             {
@@ -461,8 +461,7 @@ namespace BakinPlayerWrapper
                             var getter = objType.GetMethod("get_" + path, allFlag, null, Type.EmptyTypes, null);
                             if (getter != null)
                             {
-                                var ret = getter.Invoke(instance, new object[] { });
-                                return ret;
+                                return getter.Invoke(instance, new object[] { });
                             }
 
                             return val;
@@ -883,7 +882,7 @@ namespace BakinPlayerWrapper
             public string itemType;     
         }
 
-        // 新しいメソッド: マップの基本情報を取得（最小限のデータ）
+        // マップの基本情報を取得（最小限のデータ）
         public static List<MapBasicInfo> getMapBasicList()
         {
             List<MapBasicInfo> ret = new List<MapBasicInfo>();
@@ -900,7 +899,7 @@ namespace BakinPlayerWrapper
             return ret;
         }
 
-        // 新しいメソッド: 特定マップの詳細情報を取得
+        // 特定マップの詳細情報を取得
         public static GameMapInfo getMapInfo(Guid mapId)
         {
             if (catalog == null) return null;
@@ -910,7 +909,7 @@ namespace BakinPlayerWrapper
             return new GameMapInfo(map);
         }
 
-        // 新しいメソッド: 全マップの詳細情報を取得（必要な場合のみ）
+        // 全マップの詳細情報を取得（必要な場合のみ）
         public static List<GameMapInfo> getMapInfos()
         {
             List<GameMapInfo> ret = new List<GameMapInfo>();
@@ -1840,9 +1839,9 @@ namespace BakinPlayerWrapper
                 if (rom != null)
                 {
                     evPos.Add(rom.guId, new int[3] {
-                        (int)Math.Floor((double)item.getPosition().X),
-                        (int)Math.Floor((double)item.getPosition().Y),
-                        (int)Math.Floor((double)item.getPosition().Z)
+                        (int)Math.Floor(item.getPosition().X),
+                        (int)Math.Floor(item.getPosition().Y),
+                        (int)Math.Floor(item.getPosition().Z)
                     });
                 }
             }
@@ -2580,8 +2579,8 @@ namespace BakinPlayerWrapper
             {
                 if (item.GetType() == typeof(IgnoreItem))
                 {
-                    IgnoreItem skill = (IgnoreItem)item;
-                    ret.Add(skill.name);
+                    IgnoreItem ignoreItem = (IgnoreItem)item;
+                    ret.Add(ignoreItem.name);
                 }
             }
             return ret;
