@@ -215,15 +215,7 @@ namespace BakinPlayerWrapper
         /// </summary>
         public void deQueueTask()
         {
-            try
-            {
-                TalteViaRpcDispatcher.DequeueTasks(rpcState, GotTask);
-                return;
-            }
-            catch (Exception e)
-            {
-                throw e;
-            }
+            TalteViaRpcDispatcher.DequeueTasks(rpcState, GotTask);
         }
 
         /// <summary>
@@ -232,16 +224,8 @@ namespace BakinPlayerWrapper
         /// </summary>
         public void onMessage(object sender, string messageText)
         {
-            try
-            {
-                LogTransport("incoming message: " + messageText);
-                TalteViaRpcDispatcher.OnMessage(rpcState, messageText);
-                return;
-            }
-            catch (Exception e)
-            {
-                throw e;
-            }
+            LogTransport("incoming message: " + messageText);
+            TalteViaRpcDispatcher.OnMessage(rpcState, messageText);
         }
 
         /// <summary>
