@@ -22,7 +22,7 @@ namespace fastJSON
         public static string PrettyPrint(string input)
         {
             // Each level is indented by FormatterIndentSpaces spaces.
-            return PrettyPrint(input, new string(' ', (int)JSON.Parameters.FormatterIndentSpaces));
+            return PrettyPrint(input, new string(' ', JSON.Parameters.FormatterIndentSpaces));
         }
 
         /// <summary>
@@ -44,8 +44,8 @@ namespace fastJSON
                 // not end the string. An unterminated string throws IndexOutOfRangeException.
                 if (ch == '\"')
                 {
-                    bool encounteredOddBackslash = true;
-                    while (encounteredOddBackslash)
+                    bool insideString = true;
+                    while (insideString)
                     {
                         output.Append(ch);
                         ch = chars[++i];
@@ -57,7 +57,7 @@ namespace fastJSON
                         }
                         else if (ch == '\"')
                         {
-                            encounteredOddBackslash = false;
+                            insideString = false;
                         }
                     }
                 }
