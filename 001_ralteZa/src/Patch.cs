@@ -13,11 +13,11 @@ namespace ralteZa
             try
             {
                 Assembly asm = null;
-                foreach (Assembly as2 in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (Assembly loaded in AppDomain.CurrentDomain.GetAssemblies())
                 {
-                    if (as2.FullName.IndexOf("System.Windows.Forms") == 0)
+                    if (loaded.FullName.IndexOf("System.Windows.Forms") == 0)
                     {
-                        asm = as2;
+                        asm = loaded;
                         break;
                     }
                 }
