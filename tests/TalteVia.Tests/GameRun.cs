@@ -25,7 +25,7 @@ namespace TalteVia.Tests
             dir = Path.Combine(Path.GetTempPath(), "talteviatest-" + Guid.NewGuid().ToString("N"));
             LoadersDir = Path.Combine(dir, "wrapper");
             GameDir = Path.Combine(dir, "game");
-            CopyDir(Path.Combine(Root, "003_BakinPlayerWrapper", "bin", "Debug", "net48"), LoadersDir);
+            CopyDir(Path.Combine(Root, "BakinPlayerWrapper", "bin", "Debug", "net48"), LoadersDir);
             CopyDir(Path.Combine(Root, "stubs", "GamePlayer", "bin", "Debug", "net48"), GameDir);
         }
 
